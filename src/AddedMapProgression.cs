@@ -63,6 +63,18 @@ namespace EclipseAllMaps
             };
         }
 
+        // The run's next stage, picked as its first is: among the stage 1 maps it can pick, through
+        // its own pick, so the map switches and the pool's rules apply.
+        internal static void PickStageOne(Run run)
+        {
+            WeightedSelection<SceneDef> stageOne = new(8);
+            foreach (SceneDef sceneDef in SceneCatalog.allSceneDefs)
+            {
+                if (sceneDef.stageOrder == 1 && run.CanPickStage(sceneDef)) stageOne.AddChoice(sceneDef, 1f);
+            }
+            run.PickNextStageScene(stageOne);
+        }
+
         /// <summary>
         /// Matches the exact cached name, so a looped variant of the scene does not count here.
         /// </summary>

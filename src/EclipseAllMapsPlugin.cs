@@ -26,6 +26,9 @@ namespace EclipseAllMaps
             AlternatePathPortals.Init();
             TeleporterBosses.Init();
             HalcyonShrines.Init();
+            FinalStage.Init();
+            EndAltar.Init();
+            DebugStart.Init();
 
             // Risk of Options is a soft dependency, so its menu is added only when it is
             // installed.

@@ -67,7 +67,7 @@ namespace EclipseAllMaps
         private static void ApplyMapSettings(Run run, WeightedSelection<SceneDef> choices)
         {
             // Only replace the default next-stage pick.
-            if (run.ruleBook.stageOrder != StageOrder.Default || choices.Count == 0)
+            if (run.ruleBook.stageOrder != StageOrder.Normal || choices.Count == 0)
                 return;
 
             // A stage forced through run_scene_override already has its

@@ -59,7 +59,7 @@ namespace EclipseAllMaps {
       };
     }
 
-    private static bool IsWeakened() => EclipseStagePool.IsActive(Run.instance) && Run.instance.stageClearCount >= Stage4ClearCount;
+    private static bool IsWeakened() => ModSettings.WeakerHalcyonShrines.Value && EclipseStagePool.IsActive(Run.instance) && Run.instance.stageClearCount >= Stage4ClearCount;
 
     // A director card for the shrine at the address, with the given weight.
     private static DirectorCard NewCard(string address, int weight) => new DirectorCard {

@@ -10,7 +10,7 @@ namespace EclipseAllMaps {
   /// Binds the settings and collects each entry with its label for the options menu, in the order
   /// bound.
   /// </summary>
-  internal static class ModSettings {
+  internal static partial class ModSettings {
     internal static ConfigEntry<bool> AddAllMaps, HalcyonShrineEveryStage, AlloyHunterBoss, OnlyAddedMaps, StartAtStageFive, StartAtPrimeMeridian;
     internal static ConfigEntry<float> AddedMapChance;
     private static readonly List<(ConfigEntryBase entry, string label)> menu = new List<(ConfigEntryBase entry, string label)>();
@@ -32,6 +32,7 @@ namespace EclipseAllMaps {
       // entries.
       StageMaps.Bind(config);
       menu.AddRange(StageMaps.All.Select(map => (map.Enabled as ConfigEntryBase, map.Label)));
+      BindMore(config);
       OnlyAddedMaps = Bind(config, "Debug", "OnlyAddedMaps", "Only added maps", false,
         "Gives every other map a 0% chance on the stages that gained a map, and keeps them off the Bazaar's Lunar Seers, so an Eclipse run with every map switched on always goes stage 1 -> Reformed Altar -> Treeborn Colony -> Conduit Canyon -> Void Locus -> a final stage. For testing the added maps; leave off for normal play.");
       StartAtStageFive = Bind(config, "Debug", "StartAtStageFive", "Start at stage 5", false,
@@ -51,9 +52,6 @@ namespace EclipseAllMaps {
         config.Save();
       }
     }
-
-    // Only Eclipse runs are changed.
-    internal static bool AppliesTo(Run run) => run is EclipseRun;
 
     /// <summary>
     /// Binds a bool setting and records its label for the menu.
