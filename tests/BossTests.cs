@@ -34,8 +34,6 @@ public class BossTests
         foreach (var (at, cost) in new[] { (HunterAt, 500), ("RoR2/Base/RoboBallBoss/cscSuperRoboBallBoss.asset", 800),
             ("RoR2/Base/RoboBallBoss/cscRoboBallBoss.asset", 300), ("RoR2/DLC3/SolusAmalgamator/cscSolusAmalgamator.asset", 600) })
             Addressables.Register(at, Card(Path.GetFileNameWithoutExtension(at), cost));
-        foreach (var name in new[] { "iscShrineHalcyoniteTier1", "iscShrineHalcyonite" })
-            Addressables.Register($"RoR2/DLC2/{name}.asset", new InteractableSpawnCard { name = name });
         new GameObject("DirectorCore").AddComponent<DirectorCore>();
     }
 

@@ -15,6 +15,9 @@ namespace EclipseAllMaps.Tests;
 // Plays the loader's and the game's part for the tests.
 internal static class Game
 {
+    // The Halcyon Shrine cards, which the plug-in loads once a process, as the game does once a start.
+    static readonly InteractableSpawnCard[] shrines = [new() { name = "iscShrineHalcyoniteTier1" }, new() { name = "iscShrineHalcyonite" }];
+
     internal static string ConfigPath => Path.Combine(Paths.ConfigPath, EclipseAllMapsPlugin.PluginGuid + ".cfg");
 
     // Starts the plug-in as the loader does on a new stand-in game, with a config folder of its
@@ -22,6 +25,7 @@ internal static class Game
     internal static EclipseAllMapsPlugin Start(string savedConfig = null, bool riskOfOptions = false, Action beforeAwake = null)
     {
         StandIn.World.Reset();
+        foreach (var shrine in shrines) UnityEngine.AddressableAssets.Addressables.Register($"RoR2/DLC2/{shrine.name}.asset", shrine);
         Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "EclipseAllMaps.Tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Paths.ConfigPath);
         if (savedConfig != null) File.WriteAllText(ConfigPath, savedConfig);
