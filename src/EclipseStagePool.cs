@@ -124,7 +124,7 @@ namespace EclipseAllMaps
 
         /// <summary>Which maps may actually roll on a stage: the added maps alone, or every map that is switched on.</summary>
         private static Predicate<SceneDef> PoolFilter(List<SceneDef> addedMaps)
-            => ModSettings.OnlyAddedMaps.Value && !ModSettings.StartAtStageFive.Value && addedMaps.Count > 0
+            => ModSettings.OnlyAddedMaps.Value && addedMaps.Count > 0
                 ? addedMaps.Contains
                 : StageMaps.IsEnabled;
 

@@ -139,7 +139,7 @@ public class StagePoolTests
     [Fact]
     public void DebugStartsReplaceOnlyTheFirstPickAndEquipThePlayers()
     {
-        Start("[Debug]\nStartAtStageFive = true\nOnlyAddedMaps = true");
+        var plugin = Start("[Debug]\nStartAtStageFive = true\nOnlyAddedMaps = true");
         var run = Game.Run<EclipseRun>();
         var master = run.CreatePlayer().master;
         Assert.Equal(20, master.inventory.GetItemCountPermanent(DLC1Content.Items.AttackSpeedAndMoveSpeed));
@@ -151,7 +151,7 @@ public class StagePoolTests
         RoR2.Stage.Begin(Game.Find("golemplains"));
         run.stageClearCount = 6;
         run.PickNextStageSceneFromCurrentSceneDestinations();
-        Assert.Equal((6, 2), (run.stageClearCount, run.nextStageScene.stageOrder));
+        Assert.Contains("[Info   :EclipseAllMaps] Stage 2 pool (only added maps): lemuriantemple 100%", Log(plugin));
 
         Start("[Debug]\nStartAtStageFive = true");
         Assert.Equal("skymeadow,helminthroost,voidstage", Pick(Game.Run<EclipseRun>(), "golemplains"));
