@@ -18,7 +18,7 @@ namespace EclipseAllMaps {
         internal static ConfigEntry<bool> NoSolutionalHauntPortals;
         internal static ConfigEntry<bool> FrogPortalToNeuralSanctum;
 
-        // Every setting this mod adds, registered here with the label the Risk of Options menu uses.
+        // The rest of the settings, registered here with the label the Risk of Options menu uses.
         // Bound by Bind after the map switches and before the Debug settings.
         private static void BindMore(ConfigFile config) {
             AlsoInNormalRuns = Bind(config, "General", "AlsoInNormalRuns", "Also in normal runs", false,
