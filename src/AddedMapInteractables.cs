@@ -29,10 +29,9 @@ namespace EclipseAllMaps
                     && ModSettings.VoidLocusInteractables.Value
                     && AddedMaps.InPlay()?.SceneName == VoidLocus)
                 {
-                    // Despite the name, this holds the interactable list; a null result leaves the
-                    // stage's own categories in place.
-                    DirectorCardCategorySelection monsters = VoidLocusInteractables(self);
-                    if (monsters) self.interactableCategories = monsters;
+                    // A null result leaves the stage's own categories in place.
+                    DirectorCardCategorySelection interactables = VoidLocusInteractables(self);
+                    if (interactables) self.interactableCategories = interactables;
                 }
             };
         }
