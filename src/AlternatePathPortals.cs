@@ -98,7 +98,7 @@ namespace EclipseAllMaps
             ModSettings.NoSolutionalHauntPortals.Value
             && spawner.PortalSpawnCard
             && EclipseStagePool.IsActive(Run.instance)
-            && ((UnityEngine.Object)spawner.PortalSpawnCard).name switch
+            && spawner.PortalSpawnCard.name switch
             {
                 SolutionalHauntPortalCard => true,
                 ConduitCanyonPortalCard => !StageMaps.IsEnabled(ConduitCanyon),

@@ -14,7 +14,7 @@ namespace EclipseAllMaps
     /// </summary>
     internal static class EclipseStagePool
     {
-        private static float AddedMapWeight => ModSettings.AddedMapChance.Value!;
+        private static float AddedMapWeight => ModSettings.AddedMapChance.Value;
 
         internal static void Init()
         {

@@ -153,7 +153,7 @@ namespace EclipseAllMaps {
 
       // On the Soulbound Threshold as a final stage, the Anima Harvester gets 80% more health
       // and every other monster 60%.
-      RoR2.CharacterBody.onBodyStartGlobal += body => {
+      CharacterBody.onBodyStartGlobal += body => {
         if (NetworkServer.active && body.teamComponent.teamIndex == TeamIndex.Monster && body.inventory
             && EclipseStagePool.IsActive(Run.instance) && SceneCatalog.mostRecentSceneDef.cachedName == SoulboundThreshold
             && IsFinalStage() && body.inventory.GetItemCountPermanent(RoR2Content.Items.PercentMaxHealth) == 0) {
