@@ -122,7 +122,7 @@ namespace EclipseAllMaps {
     // A card with the spawn card at this address, loaded on the spot.
     static DirectorCard NewCard(string address) {
       return new DirectorCard {
-        spawnCard = Addressables.LoadAssetAsync< SpawnCard>(address).WaitForCompletion(),
+        spawnCard = Addressables.LoadAssetAsync<SpawnCard>(address).WaitForCompletion(),
         selectionWeight = 1
       };
     }
