@@ -1,7 +1,7 @@
+using System.Collections.Generic;
 using RoR2;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace EclipseAllMaps {
   // A teleporter boss: its name, where to find its spawn card and what it usually costs.
@@ -64,8 +64,7 @@ namespace EclipseAllMaps {
     // Loads this boss's card the first time it is wanted, and tells whether it can spawn.
     bool Load() {
       if (!card) {
-        AsyncOperationHandle<CharacterSpawnCard> handle = Addressables.LoadAssetAsync<CharacterSpawnCard>(cardAddress);
-        CharacterSpawnCard spawnCard = handle.WaitForCompletion();
+        CharacterSpawnCard spawnCard = Addressables.LoadAssetAsync<CharacterSpawnCard>(cardAddress).WaitForCompletion();
         if (!spawnCard) {
           Log.Warning($"{cardAddress} is missing; no {Name} as a teleporter boss.");
           return false;
@@ -86,12 +85,12 @@ namespace EclipseAllMaps {
       if (healthMultiplier <= 1f || !masterObject.TryGetComponent<CharacterMaster>(out CharacterMaster boss) || !boss.inventory) {
         return;
       }
-      int definingStacks = boss.inventory.GetItemCountPermanent(RoR2Content.Items.BoostHp);
+      int existingStacks = boss.inventory.GetItemCountPermanent(RoR2Content.Items.BoostHp);
       // Ten plus the existing stacks makes the boost scale the health already given. Example: no
       // stacks and x2.00 give 10 more.
-      boss.inventory.GiveItemPermanent(RoR2Content.Items.BoostHp, Mathf.RoundToInt((10 + definingStacks) * (healthMultiplier - 1f)));
+      boss.inventory.GiveItemPermanent(RoR2Content.Items.BoostHp, Mathf.RoundToInt((10 + existingStacks) * (healthMultiplier - 1f)));
     }
 
-    static readonly System.Collections.Generic.List<SoloBoss> all = new System.Collections.Generic.List<SoloBoss>();
+    static readonly List<SoloBoss> all = new List<SoloBoss>();
   }
 }
