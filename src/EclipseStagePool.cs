@@ -74,8 +74,8 @@ namespace EclipseAllMaps
             // scene chosen; there is nothing to pick here.
             if (!run.nextStageScene)
             {
-                var command = RoR2.Console.instance?.FindConVar("run_scene_override")?.GetString();
-                if (!string.IsNullOrEmpty(command))
+                var sceneOverride = RoR2.Console.instance?.FindConVar("run_scene_override")?.GetString();
+                if (!string.IsNullOrEmpty(sceneOverride))
                     return;
             }
 
@@ -140,11 +140,11 @@ namespace EclipseAllMaps
 
                 // The stage is read from the catalog's base def. The looped variant is only what
                 // gets checked against the run.
-                var toggleable = SceneCatalog.FindSceneDef(map.SceneName);
-                if (!toggleable || map.StageOf(toggleable) != stage)
+                var baseSceneDef = SceneCatalog.FindSceneDef(map.SceneName);
+                if (!baseSceneDef || map.StageOf(baseSceneDef) != stage)
                     continue;
 
-                var sceneDef = LoopedVariant(run, toggleable);
+                var sceneDef = LoopedVariant(run, baseSceneDef);
                 if (run.CanPickStage(sceneDef))
                     result.Add(sceneDef);
             }
