@@ -4,7 +4,7 @@ using RoR2;
 namespace EclipseAllMaps
 {
     [BepInPlugin(EclipseAllMapsPlugin.PluginGuid, EclipseAllMapsPlugin.PluginName, EclipseAllMapsPlugin.PluginVersion)]
-    [BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(RiskOfOptionsCompat.PluginGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class EclipseAllMapsPlugin : BaseUnityPlugin
     {
         public const string PluginAuthor = "fennerel-ror2";

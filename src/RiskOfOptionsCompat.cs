@@ -21,7 +21,7 @@ namespace EclipseAllMaps {
         internal static void AddOptions(IEnumerable<(ConfigEntryBase entry, string label)> options) {
             ModSettingsManager.SetModDescription(
                 "Adds every map to the normal Eclipse stage rotation.",
-                "fennerel-ror2.EclipseAllMaps", "EclipseAllMaps");
+                EclipseAllMapsPlugin.PluginGuid, EclipseAllMapsPlugin.PluginName);
             foreach (var (entry, label) in options) {
                 BaseOption option;
                 if (entry is ConfigEntry<bool> boolEntry) {
@@ -37,7 +37,7 @@ namespace EclipseAllMaps {
                 } else {
                     continue;
                 }
-                ModSettingsManager.AddOption(option, "fennerel-ror2.EclipseAllMaps", "EclipseAllMaps");
+                ModSettingsManager.AddOption(option, EclipseAllMapsPlugin.PluginGuid, EclipseAllMapsPlugin.PluginName);
             }
         }
     }
